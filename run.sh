@@ -44,7 +44,7 @@ case "${1:-}" in
 	test)
 		runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 		set +e
-		mono "$runner" "$here/tests/bin/Debug/net48/AlberoBootloaderUBL.Tests.dll" -noshadow -parallel none | tee /tmp/xunit.out
+		mono "$runner" "$here/tests/bin/Debug/net48/AlberoBootloaderUBL.Tests.dll" -noshadow -noappdomain -parallel none | tee /tmp/xunit.out
 		rc=${PIPESTATUS[0]}
 		set -e
 		summary=$(grep -E 'Total: [0-9]+' /tmp/xunit.out | tail -n 1)

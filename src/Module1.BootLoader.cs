@@ -94,19 +94,4 @@ internal partial class Module1
 	{
 		throw new NotImplementedException();
 	}
-
-	internal static unsafe AFX_MSGMAP* wb()
-	{
-		throw new NotImplementedException();
-	}
-
-	internal static unsafe AFX_MSGMAP* wx()
-	{
-		throw new NotImplementedException();
-	}
-
-	internal static unsafe AFX_MSGMAP* xc()
-	{
-		throw new NotImplementedException();
-	}
 }

@@ -46,7 +46,7 @@ internal partial class Module1
 	/// <summary>
 	/// The module's native initializers, run once in the default app domain.
 	/// </summary>
-	internal static unsafe readonly void*[] NativeInitializers = new void*[0];
+	internal static unsafe readonly void*[] NativeInitializers = { (delegate*<void>)&InitializeApp };
 
 	[STAThread]
 	internal static int Main()

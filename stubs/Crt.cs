@@ -1,0 +1,56 @@
+// Stand-in for the C runtime and the C++/CLI runtime's helpers that the program's startup and exit call.
+using System;
+
+namespace NativeInterop
+{
+	public static unsafe class Crt
+	{
+		/// <summary>
+		/// The secret that pointers are encoded with, as the C runtime's per-process cookie.
+		/// </summary>
+		private static readonly uint Cookie = (uint)new Random().Next(1, int.MaxValue);
+
+		public static void* _encode_pointer(void* p0)
+		{
+			return (void*)((uint)p0 ^ Cookie);
+		}
+
+		public static void* _decode_pointer(void* p0)
+		{
+			return (void*)((uint)p0 ^ Cookie);
+		}
+
+		public static void* _encoded_null()
+		{
+			return _encode_pointer(null);
+		}
+
+		public static void _cexit()
+		{
+			Console.Out.Flush();
+		}
+
+		/// <summary>
+		/// The handler runs when the app domain unloads or the process exits.
+		/// </summary>
+		public static void RegisterModuleUninitializer(EventHandler p0)
+		{
+			AppDomain.CurrentDomain.DomainUnload += p0;
+			AppDomain.CurrentDomain.ProcessExit += p0;
+		}
+
+		public static void* memset(void* p0, int p1, uint p2)
+		{
+			for (uint i = 0; i < p2; i++)
+			{
+				((byte*)p0)[i] = (byte)p1;
+			}
+			return p0;
+		}
+
+		public static void ThrowModuleLoadException(string p0, Exception p1)
+		{
+			throw new TypeLoadException(p0, p1);
+		}
+	}
+}
