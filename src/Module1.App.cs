@@ -34,7 +34,8 @@ internal partial class Module1
 	/// <summary>
 	/// The main dialog's map: a row a handler (message, notification code, first and last control id, how it is
 	/// called, the handler). 274 WM_SYSCOMMAND, 55 WM_QUERYDRAGICON, 537 WM_DEVICECHANGE, 273 WM_COMMAND with
-	/// BN_CLICKED (0), 78 WM_NOTIFY with IPN_FIELDCHANGED (-860).
+	/// BN_CLICKED (0), 78 WM_NOTIFY with IPN_FIELDCHANGED (-860), 1025 and 1026 the bootloader's answer and its
+	/// no response (WM_USER + 1 and + 2).
 	/// </summary>
 	internal static unsafe readonly AFX_MSGMAP* DlgMessageMap = MessageMap(
 		274u, 0u, 0u, 0u, Mfc.AfxSig_vwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, void>)&DlgOnSysCommand,
@@ -47,7 +48,10 @@ internal partial class Module1
 		273u, 0u, 1002u, 1002u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation1,
 		273u, 0u, 1017u, 1017u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation2,
 		273u, 0u, 1003u, 1003u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation3,
-		273u, 0u, 1004u, 1004u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation4);
+		273u, 0u, 1004u, 1004u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation4,
+		273u, 0u, 1012u, 1012u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgOnConnect,
+		1025u, 0u, 0u, 0u, Mfc.AfxSig_lwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, int>)&DlgOnAnswer,
+		1026u, 0u, 0u, 0u, Mfc.AfxSig_lwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, int>)&DlgOnNoResponse);
 
 	/// <summary>
 	/// The offsets of the dialog's member controls, by kind: combo boxes, buttons (radio buttons too), edit

@@ -1408,6 +1408,7 @@ internal partial class Module1
 		{
 			closesocket((uint)(*(int*)((nint)n + 400)));
 			WSACleanup();
+			*(int*)((nint)n + 400) = -1;
 		}
 	}
 

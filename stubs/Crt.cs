@@ -48,6 +48,29 @@ namespace NativeInterop
 			return p0;
 		}
 
+		public static void* memcpy(void* p0, void* p1, uint p2)
+		{
+			Buffer.MemoryCopy(p1, p0, p2, p2);
+			return p0;
+		}
+
+		/// <summary>
+		/// Copies with the terminator into p1 bytes at most; a source too long leaves an empty string and
+		/// gives ERANGE (34).
+		/// </summary>
+		public static int strcpy_s(sbyte* p0, uint p1, sbyte* p2)
+		{
+			for (uint i = 0; i < p1; i++)
+			{
+				if ((p0[i] = p2[i]) == 0)
+				{
+					return 0;
+				}
+			}
+			*p0 = 0;
+			return 34;
+		}
+
 		public static void ThrowModuleLoadException(string p0, Exception p1)
 		{
 			throw new TypeLoadException(p0, p1);

@@ -555,6 +555,12 @@ namespace NativeInterop
 			case "close":
 				Dispatch(d, 274, 61536, 0);
 				return;
+			case "unplug":
+				Devices.Unplug();
+				return;
+			case "plug":
+				Devices.Plug();
+				return;
 			case "sysmenu":
 				if (d.SystemMenu.Any(i => i.Key.ToString() == words[1]))
 				{

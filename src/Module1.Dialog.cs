@@ -1,0 +1,129 @@
+using System;
+using System.Runtime.InteropServices;
+using NativeInterop;
+
+/// <summary>
+/// The main dialog's jobs: connect and disconnect, the board's answers, no response, the console.
+/// </summary>
+internal partial class Module1
+{
+	/// <summary>
+	/// Set by a connect until its version answer (or no response) comes, so that the answer turns the action
+	/// buttons on.
+	/// </summary>
+	internal static bool DlgConnecting;
+
+	/// <summary>
+	/// Appends a line to the console text at 3364, pushes it to the edit box and puts the caret at its end.
+	/// </summary>
+	internal static unsafe void DlgPrint(AlberoBootloaderUBLDlg* n, string text)
+	{
+		NativeHandle* console = (NativeHandle*)((nint)n + 3364);
+		string all = new string(StringViewGetString((StringView*)console)) + text + "\r\n";
+		IntPtr line = Marshal.StringToHGlobalAnsi(all);
+		StringAssign(console, (sbyte*)line);
+		Marshal.FreeHGlobal(line);
+		WindowUpdateData((CWnd*)n, 0);
+		EditSetSel((CEdit*)((nint)n + 3280), all.Length, all.Length, 0);
+	}
+
+	/// <summary>
+	/// Connect (1012). Connected through the port last opened, it disconnects: the thread stops, the port
+	/// closes, the buttons go back to how they were before. Otherwise it takes the dialog's values, asks an Ethernet board by SNMP to enter its
+	/// bootloader, opens the chosen port, starts RxTxThread and reads the version.
+	/// </summary>
+	internal static unsafe void DlgOnConnect(AlberoBootloaderUBLDlg* n)
+	{
+		CBootLoader* bootLoader = (CBootLoader*)((nint)n + 120);
+		uint portType = (uint)(*(int*)((nint)n + 2432));
+		if (BootLoaderIsPortOpen(bootLoader, (uint)(*(int*)((nint)bootLoader + 1304))) != 0)
+		{
+			BootLoaderStopThread(bootLoader);
+			BootLoaderClosePort(bootLoader, portType);
+			DlgConnecting = false;
+			DlgEnableButtons(n, false);
+			WindowEnable((CWnd*)((nint)n + 3452), 1);
+			WindowSetText((CWnd*)((nint)n + 3452), Ansi("Connect"));
+			DlgSetDeviceName(n, Ansi("AlberoBootloaderUBL"));
+			DlgPrint(n, "Disconnected");
+			return;
+		}
+		if (WindowUpdateData((CWnd*)n, 1) == 0)
+		{
+			return;
+		}
+		uint ip = *(uint*)((nint)n + 4416);
+		string address = (ip >> 24) + "." + (ip >> 16 & 255) + "." + (ip >> 8 & 255) + "." + (ip & 255);
+		uint vid = 0u;
+		uint pid = 0u;
+		uint.TryParse(new string(*(sbyte**)((nint)n + 4312)), System.Globalization.NumberStyles.HexNumber, null, out vid);
+		uint.TryParse(new string(*(sbyte**)((nint)n + 4316)), System.Globalization.NumberStyles.HexNumber, null, out pid);
+		int comport = ComboGetCurSel((CComboBox*)((nint)n + 2436)) + 1;
+		int baud = BaudRates[ComboGetCurSel((CComboBox*)((nint)n + 2776))];
+		string port = portType == 0u ? string.Format("USB {0:X4}:{1:X4}", vid, pid) : portType == 1u ? "COM" + comport + " at " + baud : address + ":" + *(uint*)((nint)n + 4420);
+		if (portType == 2u)
+		{
+			ConnectSNMPBootloader((byte)(ip >> 24), (byte)(ip >> 16), (byte)(ip >> 8), (byte)ip, (byte)(*(uint*)((nint)n + 4424)));
+		}
+		BootLoaderOpenPort(bootLoader, portType, (uint)comport, (uint)baud, vid, pid, (ushort)(*(uint*)((nint)n + 4420)), inet_addr(Ansi(address)), WindowGetSafeHwnd((CWnd*)n));
+		if (BootLoaderIsPortOpen(bootLoader, portType) == 0)
+		{
+			DlgPrint(n, "Could not open " + port);
+			return;
+		}
+		*(byte*)((nint)bootLoader + 1308) = 0;
+		*(void**)bootLoader = CreateThread(null, 0u, (delegate*<void*, uint>)&RxTxThread, bootLoader, 0u, null);
+		DlgSetDeviceName(n, Ansi("AlberoBootloaderUBL - " + port));
+		WindowSetText((CWnd*)((nint)n + 3452), Ansi("Disconnect"));
+		DlgPrint(n, "Connected to " + port);
+		DlgConnecting = true;
+		DlgStartOperation1(n);
+	}
+
+	/// <summary>
+	/// A frame from the board (1025, WM_USER + 1): its command in wParam, its bytes at the bootloader's
+	/// receive frame. The buttons come back as they were; after a connect, the actions that need no hex file
+	/// come on.
+	/// </summary>
+	internal static unsafe int DlgOnAnswer(AlberoBootloaderUBLDlg* n, uint wParam, int lParam)
+	{
+		byte* frame = (byte*)((nint)n + 120 + 1010);
+		switch (wParam)
+		{
+		case 1u:
+			DlgPrint(n, "Bootloader version " + frame[1] + "." + frame[2]);
+			break;
+		}
+		DlgSaveOrRestoreButtons(n, 2u);
+		if (DlgConnecting)
+		{
+			DlgConnecting = false;
+			DlgEnableButtons(n, true);
+			foreach (int offset in new[] { 3028, 3196, 3704 })
+			{
+				WindowEnable((CWnd*)((nint)n + offset), 0);
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// No answer after the retries (1026, WM_USER + 2, from BootLoaderNotifyProgress), the command in wParam.
+	/// </summary>
+	internal static unsafe int DlgOnNoResponse(AlberoBootloaderUBLDlg* n, uint wParam, int lParam)
+	{
+		DlgPrint(n, "No response from the board");
+		DlgConnecting = false;
+		DlgSaveOrRestoreButtons(n, 2u);
+		return 0;
+	}
+
+	/// <summary>
+	/// The USB device went away while connected: reported, then disconnected.
+	/// </summary>
+	internal static unsafe void xk(AlberoBootloaderUBLDlg* n)
+	{
+		DlgPrint(n, "The USB device was removed");
+		DlgOnConnect(n);
+	}
+}
