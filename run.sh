@@ -44,9 +44,14 @@ case "${1:-}" in
 	test)
 		runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 		set +e
-		mono "$runner" "$here/tests/bin/Debug/net48/AlberoBootloaderUBL.Tests.dll" -noshadow -noappdomain -parallel none | tee /tmp/xunit.out
+		results=$here/tests/bin/results.xml
+		mono "$runner" "$here/tests/bin/Debug/net48/AlberoBootloaderUBL.Tests.dll" -noshadow -noappdomain -parallel none -xml "$results" | tee /tmp/xunit.out
 		rc=${PIPESTATUS[0]}
 		set -e
+		# The tests take the program's standard output while they run, so failures are printed again from the results.
+		python3 -c 'import sys, xml.etree.ElementTree as E
+for t in E.parse(sys.argv[1]).iter("test"):
+	if t.get("result") != "Pass": print("FAILED:", t.get("name"), "\n", t.findtext(".//message"), "\n", t.findtext(".//stack-trace"))' "$results" || true
 		summary=$(grep -E 'Total: [0-9]+' /tmp/xunit.out | tail -n 1)
 		total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
 		failed=$(( $(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary") + $(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary") ))

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Security;
 using NativeInterop;
 
 /// <summary>
@@ -13,6 +15,10 @@ internal partial class Module1
 	/// The global app object (theApp), constructed by the native initializer.
 	/// </summary>
 	internal static unsafe AlberoBootloaderUBLApp* theApp;
+
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	public static extern unsafe uint SetTimer(HWND__* p0, uint p1, uint p2, void* p3);
 
 	/// <summary>
 	/// The vtables: CObject's Serialize, AssertValid and Dump, GetMessageMap, then DoDataExchange (the app:
@@ -35,7 +41,7 @@ internal partial class Module1
 	/// The main dialog's map: a row a handler (message, notification code, first and last control id, how it is
 	/// called, the handler). 274 WM_SYSCOMMAND, 55 WM_QUERYDRAGICON, 537 WM_DEVICECHANGE, 273 WM_COMMAND with
 	/// BN_CLICKED (0), 78 WM_NOTIFY with IPN_FIELDCHANGED (-860), 1025 and 1026 the bootloader's answer and its
-	/// no response (WM_USER + 1 and + 2).
+	/// no response (WM_USER + 1 and + 2), 275 WM_TIMER.
 	/// </summary>
 	internal static unsafe readonly AFX_MSGMAP* DlgMessageMap = MessageMap(
 		274u, 0u, 0u, 0u, Mfc.AfxSig_vwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, void>)&DlgOnSysCommand,
@@ -51,7 +57,11 @@ internal partial class Module1
 		273u, 0u, 1004u, 1004u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgStartOperation4,
 		273u, 0u, 1012u, 1012u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgOnConnect,
 		1025u, 0u, 0u, 0u, Mfc.AfxSig_lwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, int>)&DlgOnAnswer,
-		1026u, 0u, 0u, 0u, Mfc.AfxSig_lwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, int>)&DlgOnNoResponse);
+		1026u, 0u, 0u, 0u, Mfc.AfxSig_lwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, int>)&DlgOnNoResponse,
+		273u, 0u, 1001u, 1001u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgOnLoadHex,
+		273u, 0u, 1000u, 1000u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgOnErase,
+		273u, 0u, 1016u, 1016u, Mfc.AfxSig_vv, (uint)(delegate*<AlberoBootloaderUBLDlg*, void>)&DlgOnRunApplication,
+		275u, 0u, 0u, 0u, Mfc.AfxSig_vw, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, void>)&DlgOnTimer);
 
 	/// <summary>
 	/// The offsets of the dialog's member controls, by kind: combo boxes, buttons (radio buttons too), edit
@@ -267,7 +277,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// Adds the About item (IDM_ABOUTBOX, 16) to the system menu, sets the icons, fills the port and baud
-	/// lists, and chooses the serial port through its own handler. The action buttons wait for a connection.
+	/// lists, starts the progress timer (1, every 100 ms), and chooses the serial port through its own handler. The action buttons wait for a connection.
 	/// </summary>
 	internal static unsafe int DlgOnInitDialog(AlberoBootloaderUBLDlg* n)
 	{
@@ -300,6 +310,7 @@ internal partial class Module1
 		ComboSetCurSel((CComboBox*)((nint)n + 2436), 0);
 		ComboSetCurSel((CComboBox*)((nint)n + 2776), BaudRates.Length - 1);
 		*(HWND__**)((nint)n + 124) = WindowGetSafeHwnd((CWnd*)n);
+		SetTimer(WindowGetSafeHwnd((CWnd*)n), 1u, 100u, null);
 		DlgEnableButtons(n, false);
 		DlgOnComPortSelected(n);
 		return 1;

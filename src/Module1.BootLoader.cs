@@ -54,15 +54,38 @@ internal partial class Module1
 	public static extern unsafe void* CreateThread(_SECURITY_ATTRIBUTES* p0, uint p1, void* p2, void* p3, uint p4, uint* p5);
 
 	/// <summary>
-	/// Builds the packet for a command at offset 8 and its length at 1008: the payload and its CRC, low byte
-	/// first, each 1, 4 and 16 escaped with a 16, between a 1 and a 4. Loading the retries last is what makes
+	/// Builds the packet for a command at offset 8 and its length at 1008: the command (2 erase, 5 start the
+	/// application: nothing more), its payload and their CRC, low byte first, each 1, 4 and 16 escaped with a 16, between a 1 and a 4. Loading the retries last is what makes
 	/// BootLoaderProcessTransmit send it.
 	/// </summary>
 	internal static unsafe void aab(CBootLoader* n, byte cmd, ushort retries, ushort delay)
 	{
+		CHexManager* hex = (CHexManager*)((nint)n + 1284);
 		byte* payload = stackalloc byte[300];
 		int length = 0;
 		payload[length++] = cmd;
+		switch (cmd)
+		{
+		// The next record of the hex file; a new run (after another command, or after the last record) starts
+		// from the first. None left: programming is done and nothing is sent.
+		case 3:
+			if (*(byte*)((nint)n + 1271) != 3 || *(int*)((nint)hex + 12) >= *(int*)((nint)hex + 8))
+			{
+				HexManagerRewind(hex);
+			}
+			int record = HexManagerGetNextRecord(hex, payload + 1);
+			if (record == 0)
+			{
+				return;
+			}
+			length += record;
+			break;
+		// The start address and the length of the hex file's image, 32-bit little-endian.
+		case 4:
+			HexManagerGetImage(hex, (uint*)(payload + 1), (uint*)(payload + 5));
+			length += 8;
+			break;
+		}
 		ushort crc = CalculateCrc((sbyte*)payload, (uint)length);
 		payload[length++] = (byte)crc;
 		payload[length++] = (byte)(crc >> 8);
@@ -249,10 +272,5 @@ internal partial class Module1
 		*(short*)((nint)n + 404) = 2;
 		*(ushort*)((nint)n + 406) = htons(skt);
 		*(uint*)((nint)n + 408) = ip;
-	}
-
-	internal static unsafe bool aav(CHexManager* n)
-	{
-		throw new NotImplementedException();
 	}
 }

@@ -87,11 +87,40 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe int DlgOnAnswer(AlberoBootloaderUBLDlg* n, uint wParam, int lParam)
 	{
-		byte* frame = (byte*)((nint)n + 120 + 1010);
+		CBootLoader* bootLoader = (CBootLoader*)((nint)n + 120);
+		byte* frame = (byte*)((nint)bootLoader + 1010);
+		byte* hex = (byte*)((nint)bootLoader + 1284);
 		switch (wParam)
 		{
 		case 1u:
 			DlgPrint(n, "Bootloader version " + frame[1] + "." + frame[2]);
+			break;
+		// While the erase-program-verify flag at 2428 is set, each answer starts the next step.
+		case 2u:
+			DlgPrint(n, "Flash erased");
+			if (*(byte*)((nint)n + 2428) != 0)
+			{
+				aab(bootLoader, 3, 3, 5000);
+				return 0;
+			}
+			break;
+		case 3u:
+			if (*(int*)(hex + 12) < *(int*)(hex + 8))
+			{
+				aab(bootLoader, 3, 3, 5000);
+				return 0;
+			}
+			DlgPrint(n, "Programming completed: " + *(int*)(hex + 8) + " records");
+			if (*(byte*)((nint)n + 2428) != 0)
+			{
+				aab(bootLoader, 4, 3, 5000);
+				return 0;
+			}
+			break;
+		case 4u:
+			ushort crc = (ushort)(frame[1] | frame[2] << 8);
+			DlgPrint(n, crc == *(ushort*)(hex + 16) ? string.Format("Verification passed: CRC 0x{0:X4}", crc) : string.Format("Verification failed: the board's CRC 0x{0:X4}, the file's 0x{1:X4}", crc, *(ushort*)(hex + 16)));
+			*(byte*)((nint)n + 2428) = 0;
 			break;
 		}
 		DlgSaveOrRestoreButtons(n, 2u);
@@ -109,11 +138,14 @@ internal partial class Module1
 
 	/// <summary>
 	/// No answer after the retries (1026, WM_USER + 2, from BootLoaderNotifyProgress), the command in wParam.
+	/// Erase-program-verify stops there, and programming starts from the first record again.
 	/// </summary>
 	internal static unsafe int DlgOnNoResponse(AlberoBootloaderUBLDlg* n, uint wParam, int lParam)
 	{
 		DlgPrint(n, "No response from the board");
 		DlgConnecting = false;
+		*(byte*)((nint)n + 2428) = 0;
+		HexManagerRewind((CHexManager*)((nint)n + 120 + 1284));
 		DlgSaveOrRestoreButtons(n, 2u);
 		return 0;
 	}
@@ -125,5 +157,50 @@ internal partial class Module1
 	{
 		DlgPrint(n, "The USB device was removed");
 		DlgOnConnect(n);
+	}
+
+	/// <summary>
+	/// Load Hex (1001): the file chosen; the actions that need it come on when it holds Intel HEX records.
+	/// </summary>
+	internal static unsafe void DlgOnLoadHex(AlberoBootloaderUBLDlg* n)
+	{
+		bool loaded = BootLoaderCheckHexFile((CBootLoader*)((nint)n + 120));
+		DlgPrint(n, loaded ? "Hex file loaded: " + *(int*)((nint)n + 120 + 1292) + " records" : "No Intel HEX file loaded");
+		foreach (int offset in new[] { 3028, 3196, 3704 })
+		{
+			WindowEnable((CWnd*)((nint)n + offset), loaded ? 1 : 0);
+		}
+	}
+
+	/// <summary>
+	/// Erase (1000).
+	/// </summary>
+	internal static unsafe void DlgOnErase(AlberoBootloaderUBLDlg* n)
+	{
+		DlgSaveOrRestoreButtons(n, 1u);
+		DlgEnableButtons(n, false);
+		aab((CBootLoader*)((nint)n + 120), 2, 3, 5000);
+	}
+
+	/// <summary>
+	/// Run application (1016): sent once, no answer awaited.
+	/// </summary>
+	internal static unsafe void DlgOnRunApplication(AlberoBootloaderUBLDlg* n)
+	{
+		aab((CBootLoader*)((nint)n + 120), 5, 1, 1000);
+		DlgPrint(n, "Application started");
+	}
+
+	/// <summary>
+	/// The progress timer (1): the bar follows BootLoaderGetProgress.
+	/// </summary>
+	internal static unsafe void DlgOnTimer(AlberoBootloaderUBLDlg* n, uint nIDEvent)
+	{
+		int lower = 0;
+		int upper = 0;
+		BootLoaderGetProgress((CBootLoader*)((nint)n + 120), &lower, &upper);
+		ProgressSetRange((CProgressCtrl*)((nint)n + 3368), 0, (short)upper);
+		ProgressSetPos((CProgressCtrl*)((nint)n + 3368), lower);
+		WindowOnTimer((CWnd*)n, nIDEvent);
 	}
 }

@@ -1,5 +1,6 @@
-// Stand-in for the C runtime and the C++/CLI runtime's helpers that the program's startup and exit call.
+// Stand-in for the C runtime (its files and memory over libc) and the C++/CLI runtime's startup and exit helpers.
 using System;
+using System.Runtime.InteropServices;
 
 namespace NativeInterop
 {
@@ -70,6 +71,24 @@ namespace NativeInterop
 			*p0 = 0;
 			return 34;
 		}
+
+		[DllImport("libc")]
+		public static extern _iobuf* fopen(sbyte* p0, sbyte* p1);
+
+		[DllImport("libc")]
+		public static extern sbyte* fgets(sbyte* p0, int p1, _iobuf* p2);
+
+		[DllImport("libc")]
+		public static extern int fseek(_iobuf* p0, int p1, int p2);
+
+		[DllImport("libc")]
+		public static extern int fclose(_iobuf* p0);
+
+		[DllImport("libc")]
+		public static extern void* malloc(uint p0);
+
+		[DllImport("libc", EntryPoint = "free")]
+		public static extern void ReleaseMemory(void* p0);
 
 		public static void ThrowModuleLoadException(string p0, Exception p1)
 		{

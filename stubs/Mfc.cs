@@ -156,6 +156,43 @@ namespace NativeInterop
 			return User32.Run(p0, *(int*)((byte*)p0 + 84));
 		}
 
+		/// <summary>
+		/// The filter, then the path chosen: a CString at 116.
+		/// </summary>
+		public static CFileDialog* FileDialogConstruct(CFileDialog* p0, int p1, sbyte* p2, sbyte* p3, uint p4, sbyte* p5, CWnd* p6, uint p7, int p8)
+		{
+			DialogConstruct((CDialog*)p0, 0u, p6);
+			StringConstruct((NativeHandle*)((byte*)p0 + 116), p5);
+			return p0;
+		}
+
+		/// <summary>
+		/// The next line typed is the path; an empty line, or the end of input, cancels (IDCANCEL, 2).
+		/// </summary>
+		public static int FileDialogDoModal(CFileDialog* p0)
+		{
+			NativeHandle* text = (NativeHandle*)((byte*)p0 + 116);
+			Console.WriteLine("file dialog \"" + new string(*(sbyte**)text) + "\": type the path, or an empty line to cancel");
+			string path = User32.ReadLine();
+			if (string.IsNullOrEmpty(path))
+			{
+				return 2;
+			}
+			Assign(text, path);
+			return 1;
+		}
+
+		public static NativeHandle* FileDialogGetPathName(CFileDialog* p0, NativeHandle* p1)
+		{
+			return StringConstruct(p1, (NativeHandle*)((byte*)p0 + 116));
+		}
+
+		public static void FileDialogDestruct(CFileDialog* p0)
+		{
+			StringDestruct((NativeHandle*)((byte*)p0 + 116));
+			DialogDestruct((CDialog*)p0);
+		}
+
 		public static int DialogOnInitDialog(CDialog* p0)
 		{
 			WindowUpdateData((CWnd*)p0, 0);

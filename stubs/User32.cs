@@ -476,8 +476,26 @@ namespace NativeInterop
 		}
 
 		/// <summary>
+		/// What the end of input reads as: it closes the dialog on top. A line typed is never this string itself.
+		/// </summary>
+		private const string EndOfInput = "close";
+
+		/// <summary>
+		/// The next line typed, while messages and timers are handled; null at the end of input.
+		/// </summary>
+		public static string ReadLine()
+		{
+			string line;
+			while ((line = Next()) == null)
+			{
+				PrintChanges();
+			}
+			return ReferenceEquals(line, EndOfInput) ? null : line;
+		}
+
+		/// <summary>
 		/// Handles posted messages and timers until a line of input comes, and returns it (null after a message
-		/// or a timer). The end of input reads as "close".
+		/// or a timer).
 		/// </summary>
 		public static string Next()
 		{
@@ -499,7 +517,7 @@ namespace NativeInterop
 					}
 					else if (timer == null && InputEnded)
 					{
-						return "close";
+						return EndOfInput;
 					}
 					else if (timer == null)
 					{
@@ -528,14 +546,6 @@ namespace NativeInterop
 				Monitor.PulseAll(Gate);
 			}
 			return p1;
-		}
-
-		public static int KillTimer(HWND__* p0, uint p1)
-		{
-			lock (Gate)
-			{
-				return Timers.RemoveAll(t => t[0] == (uint)p0 && t[1] == p1);
-			}
 		}
 
 		/// <summary>

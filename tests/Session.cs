@@ -1,18 +1,22 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using NativeInterop;
 using Xunit;
 
 /// <summary>
 /// The program started as the README starts it, in this process: its standard input fed a line at a time, its
 /// output read as it comes.
 /// </summary>
-internal sealed class Session : IDisposable
+internal sealed unsafe class Session : IDisposable
 {
 	private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 	private readonly StringWriter output = new StringWriter();
+	private readonly TextWriter writer;
 	private readonly TextReader oldIn = Console.In;
 	private readonly TextWriter oldOut = Console.Out;
 	private readonly Thread thread;
@@ -37,7 +41,8 @@ internal sealed class Session : IDisposable
 	public Session()
 	{
 		Console.SetIn(new Feed(lines));
-		Console.SetOut(TextWriter.Synchronized(output));
+		writer = TextWriter.Synchronized(output);
+		Console.SetOut(writer);
 		thread = new Thread(() =>
 		{
 			try
@@ -46,7 +51,7 @@ internal sealed class Session : IDisposable
 			}
 			catch (Exception e)
 			{
-				output.WriteLine(e);
+				writer.WriteLine(e);
 			}
 		});
 		thread.Start();
@@ -54,6 +59,18 @@ internal sealed class Session : IDisposable
 	}
 
 	public string Started { get; }
+
+	/// <summary>
+	/// The main dialog, as the window system holds it.
+	/// </summary>
+	public AlberoBootloaderUBLDlg* Dialog
+	{
+		get
+		{
+			var modal = (List<Window>)typeof(User32).GetField("Modal", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			return (AlberoBootloaderUBLDlg*)modal[0].Object;
+		}
+	}
 
 	/// <summary>
 	/// Types a line and returns the output up to the end of the text expected.
@@ -69,7 +86,12 @@ internal sealed class Session : IDisposable
 		var clock = Stopwatch.StartNew();
 		while (true)
 		{
-			string text = output.ToString();
+			string text;
+			// The synchronized writer locks itself while it writes.
+			lock (writer)
+			{
+				text = output.ToString();
+			}
 			int at = text.IndexOf(expected, read, StringComparison.Ordinal);
 			if (at >= 0)
 			{

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Reflection;
 using NativeInterop;
 using Xunit;
 
@@ -67,8 +64,7 @@ public unsafe class StartTests
 	{
 		using (var session = new Session())
 		{
-			var modal = (List<Window>)typeof(User32).GetField("Modal", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			var n = (AlberoBootloaderUBLDlg*)modal[0].Object;
+			AlberoBootloaderUBLDlg* n = session.Dialog;
 			int[] controls = { 2860, 2944, 3028, 3112, 3196, 3452, 3620, 3704 };
 			foreach (int offset in controls)
 			{
