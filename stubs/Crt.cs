@@ -21,11 +21,6 @@ namespace NativeInterop
 			return (void*)((uint)p0 ^ Cookie);
 		}
 
-		public static void* _encoded_null()
-		{
-			return _encode_pointer(null);
-		}
-
 		public static void _cexit()
 		{
 			Console.Out.Flush();
@@ -89,10 +84,5 @@ namespace NativeInterop
 
 		[DllImport("libc", EntryPoint = "free")]
 		public static extern void ReleaseMemory(void* p0);
-
-		public static void ThrowModuleLoadException(string p0, Exception p1)
-		{
-			throw new TypeLoadException(p0, p1);
-		}
 	}
 }

@@ -162,16 +162,6 @@ namespace NativeInterop
 						((byte*)p1)[i] = input.Dequeue();
 					}
 				}
-				else if (p4 == null)
-				{
-					while (!Alive(h) || h.Reports.Count == 0)
-					{
-						Monitor.Wait(gate);
-					}
-					h.Buffer = (byte*)p1;
-					h.Size = p2;
-					n = Complete(h, h.Reports.Dequeue());
-				}
 				else
 				{
 					*(uint*)p4 = 0x103;	// STATUS_PENDING
@@ -233,13 +223,6 @@ namespace NativeInterop
 			if (p3 != null)
 			{
 				*p3 = p2;
-			}
-			if (p4 != null)
-			{
-				lock (gate)
-				{
-					Done(p4, p2);
-				}
 			}
 			return 1;
 		}

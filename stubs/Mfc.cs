@@ -184,7 +184,7 @@ namespace NativeInterop
 
 		public static NativeHandle* FileDialogGetPathName(CFileDialog* p0, NativeHandle* p1)
 		{
-			return StringConstruct(p1, (NativeHandle*)((byte*)p0 + 116));
+			return StringConstruct(p1, *(sbyte**)((byte*)p0 + 116));
 		}
 
 		public static void FileDialogDestruct(CFileDialog* p0)
@@ -316,11 +316,6 @@ namespace NativeInterop
 			User32.FromObject(p0).Text = new string(p1);
 		}
 
-		public static int WindowMessageBox(CWnd* p0, sbyte* p1, sbyte* p2, uint p3)
-		{
-			return User32.MessageBoxA(null, p1, p2 == null ? (sbyte*)Marshal.StringToHGlobalAnsi("AlberoBootloaderUBL") : p2, p3);
-		}
-
 		public static int WindowDefault(CWnd* p0)
 		{
 			return User32.Default(User32.FromObject(p0));
@@ -366,16 +361,6 @@ namespace NativeInterop
 			return Assign(p0, new string(p1));
 		}
 
-		public static NativeHandle* StringConstruct(NativeHandle* p0, NativeHandle* p1)
-		{
-			return StringConstruct(p0, *(sbyte**)p1);
-		}
-
-		public static NativeHandle* StringConstructFromView(NativeHandle* p0, StringView* p1)
-		{
-			return StringConstruct(p0, *(sbyte**)p1);
-		}
-
 		public static void StringDestruct(NativeHandle* p0)
 		{
 			Marshal.FreeHGlobal(*(IntPtr*)p0);
@@ -385,11 +370,6 @@ namespace NativeInterop
 		public static NativeHandle* StringAssign(NativeHandle* p0, sbyte* p1)
 		{
 			return Assign(p0, new string(p1));
-		}
-
-		public static NativeHandle* StringAssign(NativeHandle* p0, NativeHandle* p1)
-		{
-			return Assign(p0, new string(*(sbyte**)p1));
 		}
 
 		public static int StringLoad(NativeHandle* p0, uint p1)
@@ -407,16 +387,6 @@ namespace NativeInterop
 		public static bool StringViewIsEmpty(StringView* p0)
 		{
 			return **(sbyte**)p0 == 0;
-		}
-
-		public static int StringCompare(NativeHandle* p0, sbyte* p1)
-		{
-			return string.CompareOrdinal(new string(*(sbyte**)p0), new string(p1));
-		}
-
-		public static NativeHandle* StringTrim(NativeHandle* p0)
-		{
-			return Assign(p0, new string(*(sbyte**)p0).Trim());
 		}
 	}
 }

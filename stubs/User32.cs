@@ -380,12 +380,6 @@ namespace NativeInterop
 			return 1;
 		}
 
-		public static int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3)
-		{
-			Console.WriteLine("message box \"" + new string(p2) + "\": " + new string(p1));
-			return 1;
-		}
-
 		public static HMENU__* GetSystemMenu(HWND__* p0, int p1)
 		{
 			return (HMENU__*)p0;
