@@ -39,7 +39,12 @@ mono()
 install
 [ "${1:-}" = install ] && exit 0
 
-dotnet build "$here/tests/AlberoBootloaderUBL.Tests.csproj" -nologo
+# The build lists the externs that the link step leaves unbound; the start shows the build only when it fails.
+if [ "${1:-}" = start ]; then
+	dotnet build "$here/tests/AlberoBootloaderUBL.Tests.csproj" -nologo >/tmp/albero-build.log 2>&1 || { cat /tmp/albero-build.log; exit 1; }
+else
+	dotnet build "$here/tests/AlberoBootloaderUBL.Tests.csproj" -nologo
+fi
 case "${1:-}" in
 	test)
 		runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
