@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what the build needs (idempotently), builds, and then either runs the tests or starts the program.
 #   ./run.sh test    install, build, run the xunit tests under the 32-bit Mono
-#   ./run.sh start   install, build, start the dialog (commands on standard input, DESIGN of the text window system)
+#   ./run.sh start   install, build, start the dialog (commands on standard input: see the README)
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 case "$(dpkg --print-architecture)" in

@@ -713,8 +713,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// Operation 1 snapshots the enabled state of eight controls into bits 1 to 128. Any other
-	/// value restores them. On restore, the first and fourth controls are always left disabled,
-	/// whatever was saved.
+	/// value restores them as saved.
 	/// </summary>
 	internal static unsafe void DlgSaveOrRestoreButtons(AlberoBootloaderUBLDlg* n, uint oprn)
 	{
@@ -731,10 +730,10 @@ internal partial class Module1
 		}
 		else
 		{
-			WindowEnable((CWnd*)((nint)n + 2860), 0);
+			WindowEnable((CWnd*)((nint)n + 2860), (qw & 1u) != 0u ? 1 : 0);
 			WindowEnable((CWnd*)((nint)n + 2944), (qw & 2u) != 0u ? 1 : 0);
 			WindowEnable((CWnd*)((nint)n + 3028), (qw & 4u) != 0u ? 1 : 0);
-			WindowEnable((CWnd*)((nint)n + 3112), 0);
+			WindowEnable((CWnd*)((nint)n + 3112), (qw & 8u) != 0u ? 1 : 0);
 			WindowEnable((CWnd*)((nint)n + 3196), (qw & 16u) != 0u ? 1 : 0);
 			WindowEnable((CWnd*)((nint)n + 3452), (qw & 32u) != 0u ? 1 : 0);
 			WindowEnable((CWnd*)((nint)n + 3620), (qw & 64u) != 0u ? 1 : 0);

@@ -1,5 +1,5 @@
 // Stand-in: the native types of MFC, Windows and the C runtime that the program passes by pointer, as sized
-// blocks with the 32-bit layouts that the program reads (DESIGN.md). Their fields are read at offsets.
+// blocks with the 32-bit layouts that the program reads. Their fields are read at offsets.
 using System.Runtime.InteropServices;
 
 namespace NativeInterop

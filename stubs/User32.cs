@@ -1,5 +1,6 @@
-// Stand-in for user32 and the screen: the text window system of DESIGN.md. Dialogs are built from the program's
-// resource script (.rc); each window prints as a line of text; commands come one a line on standard input.
+// Stand-in for user32 and the screen: the text window system that the README describes. Dialogs are built
+// from the program's resource script (.rc); each window prints as a line of text; commands come one a line
+// on standard input.
 using System;
 using System.Collections.Generic;
 using System.IO;

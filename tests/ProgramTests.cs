@@ -57,6 +57,8 @@ public unsafe class ProgramTests
 		using (Session session = Loaded())
 		{
 			Assert.Contains("board: erase", session.Send("click 1000", "1006 | Flash erased"));
+			session.Send("click 1001", "file dialog");
+			session.Send(Hex, "1006 | Hex file loaded: 5 records");
 		}
 	}
 

@@ -56,11 +56,10 @@ public unsafe class StartTests
 	}
 
 	/// <summary>
-	/// The snapshot keeps each of the eight controls; the restore brings them back but leaves the first (Load
-	/// Hex, 2860) and the fourth (Read version, 3112) off.
+	/// The snapshot keeps each of the eight controls; the restore brings all eight back as saved.
 	/// </summary>
 	[Fact]
-	public void RestoreBringsBackTheSnapshotButLeavesTheFirstAndFourthOff()
+	public void RestoreBringsBackAllEightControlsAsSaved()
 	{
 		using (var session = new Session())
 		{
@@ -76,7 +75,7 @@ public unsafe class StartTests
 			Module1.DlgSaveOrRestoreButtons(n, 2u);
 			foreach (int offset in controls)
 			{
-				Assert.Equal(offset == 2860 || offset == 3112 || offset == 3028 ? 0 : 1, Module1.WindowIsEnabled((CWnd*)((nint)n + offset)));
+				Assert.Equal(offset == 3028 ? 0 : 1, Module1.WindowIsEnabled((CWnd*)((nint)n + offset)));
 			}
 		}
 	}
