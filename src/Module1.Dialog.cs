@@ -192,6 +192,33 @@ internal partial class Module1
 	}
 
 	/// <summary>
+	/// Minimised, the dialog erases its background (WM_ICONERASEBKGND, 39) and draws its icon (offset 116)
+	/// centred in the client area, the icon's size from SM_CXICON (11) and SM_CYICON (12). Otherwise the
+	/// default painting.
+	/// </summary>
+	internal static unsafe void DlgOnPaint(AlberoBootloaderUBLDlg* n)
+	{
+		if (WindowIsIconic((CWnd*)n) != 0)
+		{
+			CPaintDC dc = default(CPaintDC);
+			PaintDCConstruct(&dc, (CWnd*)n);
+			WindowSendMessageWrapper((CWnd*)n, 39u, (uint)DCGetSafeHdc((CDC*)&dc), 0);
+			int cxIcon = GetSystemMetrics(11);
+			int cyIcon = GetSystemMetrics(12);
+			CRect rect = default(CRect);
+			WindowGetClientRect((CWnd*)n, (tagRECT*)RectAsPointer(&rect));
+			int x = (RectWidth(&rect) - cxIcon + 1) / 2;
+			int y = (RectHeight(&rect) - cyIcon + 1) / 2;
+			DCDrawIcon((CDC*)&dc, x, y, *(HICON__**)((nint)n + 116));
+			PaintDCDestruct(&dc);
+		}
+		else
+		{
+			WindowDefault((CWnd*)n);
+		}
+	}
+
+	/// <summary>
 	/// The progress timer (1): the bar follows BootLoaderGetProgress.
 	/// </summary>
 	internal static unsafe void DlgOnTimer(AlberoBootloaderUBLDlg* n, uint nIDEvent)

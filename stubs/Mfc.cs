@@ -316,6 +316,20 @@ namespace NativeInterop
 			User32.FromObject(p0).Text = new string(p1);
 		}
 
+		/// <summary>
+		/// A paint DC: its DC handle (at 4) is the window's handle, which the window system draws on.
+		/// </summary>
+		public static CPaintDC* PaintDCConstruct(CPaintDC* p0, CWnd* p1)
+		{
+			*(void**)((byte*)p0 + 4) = *(void**)((byte*)p1 + 32);
+			return p0;
+		}
+
+		public static void PaintDCDestruct(CPaintDC* p0)
+		{
+			*(void**)((byte*)p0 + 4) = null;
+		}
+
 		public static int WindowDefault(CWnd* p0)
 		{
 			return User32.Default(User32.FromObject(p0));

@@ -21,6 +21,7 @@ namespace NativeInterop
 		public string Text = "";
 		public bool Enabled = true;
 		public bool Checked;
+		public bool Iconic;
 		public List<string> Items = new List<string>();
 		public int Selection = -1;
 		public int Position;
@@ -160,6 +161,15 @@ namespace NativeInterop
 					d.Text = a[0];
 					continue;
 				}
+				if (keyword == "STYLE")
+				{
+					// A minimize box gives the system menu its Restore and Minimize items.
+					if (line.Contains("WS_MINIMIZEBOX"))
+					{
+						d.SystemMenu.InsertRange(0, new[] { new KeyValuePair<uint, string>(61728, "Restore"), new KeyValuePair<uint, string>(61472, "Minimize") });
+					}
+					continue;
+				}
 				var c = new Window { Parent = d, Kind = keyword == "EDITTEXT" ? "edit" : keyword == "COMBOBOX" ? "combo" : keyword.EndsWith("PUSHBUTTON") ? "button" : keyword == "GROUPBOX" ? "group" : keyword == "ICON" ? "icon" : "label" };
 				if (keyword == "EDITTEXT" || keyword == "COMBOBOX")
 				{
@@ -185,7 +195,7 @@ namespace NativeInterop
 		{
 			if (w.Kind == "dialog")
 			{
-				return "dialog " + w.Id + " \"" + w.Text + "\"";
+				return "dialog " + w.Id + " \"" + w.Text + "\"" + (w.Iconic ? " minimized" : "");
 			}
 			string line = "  " + w.Id + " " + w.Kind + (w.Kind == "multi-line edit" || w.Kind == "progress" ? "" : " \"" + w.Text + "\"");
 			if (w.Kind == "combo")
@@ -310,7 +320,8 @@ namespace NativeInterop
 
 		/// <summary>
 		/// The default processing of the message that the window is handling: OK and Cancel end the dialog,
-		/// the system menu's Close closes it.
+		/// the system menu's Close closes it, its Minimize makes it iconic and paints it (WM_PAINT), its
+		/// Restore shows it again.
 		/// </summary>
 		public static int Default(Window w)
 		{
@@ -328,6 +339,17 @@ namespace NativeInterop
 				if ((m.Item3 & 65520) == 61536)
 				{
 					Dispatch(w, 16, 0, 0);
+				}
+				else if ((m.Item3 & 65520) == 61472 && !w.Iconic)
+				{
+					w.Iconic = true;
+					Console.WriteLine(w.Shown = Describe(w));
+					Dispatch(w, 15, 0, 0);
+				}
+				else if ((m.Item3 & 65520) == 61728 && w.Iconic)
+				{
+					w.Iconic = false;
+					Print(w);
 				}
 				break;
 			case 16:
@@ -363,6 +385,39 @@ namespace NativeInterop
 				return old;
 			}
 			return 0;
+		}
+
+		public static int IsIconic(HWND__* p0)
+		{
+			return FromHandle(p0).Iconic ? 1 : 0;
+		}
+
+		/// <summary>
+		/// SM_CXICON (11) and SM_CYICON (12): icons are 32 by 32.
+		/// </summary>
+		public static int GetSystemMetrics(int p0)
+		{
+			return p0 == 11 || p0 == 12 ? 32 : 0;
+		}
+
+		/// <summary>
+		/// The client area that the program asks for, an iconic window's: 48 by 48.
+		/// </summary>
+		public static int GetClientRect(HWND__* p0, tagRECT* p1)
+		{
+			int* rect = (int*)p1;
+			rect[0] = rect[1] = 0;
+			rect[2] = rect[3] = FromHandle(p0).Iconic ? 48 : 0;
+			return 1;
+		}
+
+		/// <summary>
+		/// The device context is the window's handle; the icon handle is 65536 plus its resource id.
+		/// </summary>
+		public static int DrawIcon(HDC__* p0, int p1, int p2, HICON__* p3)
+		{
+			Console.WriteLine("  dialog " + FromHandle(p0).Id + " draws icon " + ((int)p3 - 65536) + " at " + p1 + ", " + p2);
+			return 1;
 		}
 
 		public static int SendMessageA(HWND__* p0, uint p1, uint p2, int p3)

@@ -9,7 +9,7 @@ public unsafe class StartTests
 		using (var session = new Session())
 		{
 			Assert.Contains("dialog 102 \"AlberoBootloaderUBL\"", session.Started);
-			Assert.Contains("system menu: 61536 \"Close\", 16 \"&About AlberoBootloaderUBL...\"", session.Started);
+			Assert.Contains("system menu: 61728 \"Restore\", 61472 \"Minimize\", 61536 \"Close\", 16 \"&About AlberoBootloaderUBL...\"", session.Started);
 			Assert.Contains("1022 radio \"Serial port\" checked\n", session.Started.Replace("\r", ""));
 			Assert.Contains("1007 combo \"COM1\" (item 0 of COM1 COM2", session.Started);
 			Assert.Contains("1008 combo \"115200\" (item 4 of 9600 19200 38400 57600 115200)\n", session.Started.Replace("\r", ""));
@@ -26,6 +26,20 @@ public unsafe class StartTests
 			session.Send("sysmenu 16", "dialog 100 \"About AlberoBootloaderUBL\"");
 			session.Send("click 1", "dialog 100 closed");
 			session.Send("click 1001", "1001 is disabled");
+		}
+	}
+
+	/// <summary>
+	/// Minimised, the 32 by 32 icon goes in the middle of the 48 by 48 client area: (48 - 32 + 1) / 2.
+	/// </summary>
+	[Fact]
+	public void MinimizeDrawsTheIconCentredAndRestoreShowsTheDialog()
+	{
+		using (var session = new Session())
+		{
+			session.Send("sysmenu 61472", "dialog 102 draws icon 128 at 8, 8");
+			string restored = session.Send("sysmenu 61728", "1005 progress").Replace("\r", "");
+			Assert.Contains("dialog 102 \"AlberoBootloaderUBL\"\n", restored);
 		}
 	}
 
