@@ -39,9 +39,9 @@ internal partial class Module1
 
 	/// <summary>
 	/// The main dialog's map: a row a handler (message, notification code, first and last control id, how it is
-	/// called, the handler). 274 WM_SYSCOMMAND, 15 WM_PAINT, 55 WM_QUERYDRAGICON, 537 WM_DEVICECHANGE, 273 WM_COMMAND with
-	/// BN_CLICKED (0), 78 WM_NOTIFY with IPN_FIELDCHANGED (-860), 1025 and 1026 the bootloader's answer and its
-	/// no response (WM_USER + 1 and + 2), 275 WM_TIMER.
+	/// called, the handler). 274 WM_SYSCOMMAND, 15 WM_PAINT, 55 WM_QUERYDRAGICON, 537 WM_DEVICECHANGE, 273
+	/// WM_COMMAND with BN_CLICKED (0), 78 WM_NOTIFY with IPN_FIELDCHANGED (-860), 1025 and 1026 the bootloader's
+	/// answer and its no response (WM_USER + 1 and + 2), 275 WM_TIMER.
 	/// </summary>
 	internal static unsafe readonly AFX_MSGMAP* DlgMessageMap = MessageMap(
 		274u, 0u, 0u, 0u, Mfc.AfxSig_vwl, (uint)(delegate*<AlberoBootloaderUBLDlg*, uint, int, void>)&DlgOnSysCommand,
