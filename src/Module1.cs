@@ -1044,8 +1044,8 @@ internal partial class Module1
 
 	/// <summary>
 	/// Asks the polling thread to stop, then gives it one second. If the exit acknowledgement at
-	/// offset 1309 has not appeared, the thread is killed. The handle slot is cleared either way,
-	/// so a second call does nothing.
+	/// offset 1309 has not appeared, the thread is killed. The handle is closed and its slot cleared
+	/// either way, so a second call does nothing.
 	/// </summary>
 	internal static unsafe void BootLoaderStopThread(CBootLoader* n)
 	{
@@ -1059,8 +1059,8 @@ internal partial class Module1
 				// 4294966296 is -1000 as an unsigned value. It is the exit code given to a
 				// forcibly ended thread.
 				TerminateThread(*(void**)n, 4294966296u);
-				CloseHandle(*(void**)n);
 			}
+			CloseHandle(*(void**)n);
 			*(void**)n = null;
 		}
 	}
@@ -1395,7 +1395,7 @@ internal partial class Module1
 	internal static unsafe ushort EthernetReceive(CEthernet* n, byte* p, int t)
 	{
 		int received = recvfrom((uint)(*(int*)((nint)n + 400)), (sbyte*)p, t, 0, null, null);
-		return received == -1 ? (ushort)0 : (ushort)t;
+		return received == -1 ? (ushort)0 : (ushort)received;
 	}
 
 	/// <summary>

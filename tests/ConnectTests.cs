@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -47,6 +49,27 @@ public unsafe class ConnectTests
 			Assert.True(connect.IndexOf("board: SNMP") < connect.IndexOf("board: version"));
 			string again = session.Send("click 1002", "1006 | Bootloader version 1.2");
 			Assert.Contains("1002 button \"Read version\" disabled", again);
+		}
+	}
+
+	/// <summary>
+	/// A datagram shorter than the buffer gives its own length, so no stale bytes are parsed after it.
+	/// </summary>
+	[Fact]
+	public void EthernetReceiveGivesTheLengthOfTheDatagram()
+	{
+		using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+		{
+			byte* ethernet = stackalloc byte[420];
+			byte* data = stackalloc byte[256];
+			Module1.EthernetConstruct((CEthernet*)ethernet);
+			Module1.aaq((CEthernet*)ethernet, (ushort)((IPEndPoint)peer.Client.LocalEndPoint).Port, 0x0100007Fu);
+			Module1.EthernetSend((CEthernet*)ethernet, data, 1);
+			IPEndPoint from = null;
+			peer.Receive(ref from);
+			peer.Send(new byte[] { 1, 2, 3 }, 3, from);
+			Assert.Equal(3, Module1.EthernetReceive((CEthernet*)ethernet, data, 256));
+			Module1.EthernetClose((CEthernet*)ethernet);
 		}
 	}
 
