@@ -135,17 +135,17 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe AFX_MSGMAP* wb()
+	internal static unsafe AFX_MSGMAP* AppGetThisMessageMap()
 	{
 		return AppMessageMap;
 	}
 
-	internal static unsafe AFX_MSGMAP* wx()
+	internal static unsafe AFX_MSGMAP* AboutDlgGetThisMessageMap()
 	{
 		return AboutDlgMessageMap;
 	}
 
-	internal static unsafe AFX_MSGMAP* xc()
+	internal static unsafe AFX_MSGMAP* DlgGetThisMessageMap()
 	{
 		return DlgMessageMap;
 	}

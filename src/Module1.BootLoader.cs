@@ -45,7 +45,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// The path of the USB device that abd opened, which abi compares with a removed device's path.
+	/// The path of the USB device that UsbHidOpen opened, which UsbHidCheckDevice compares with a removed
+	/// device's path.
 	/// </summary>
 	internal static unsafe readonly PathBuffer* UsbDevicePath = (PathBuffer*)Marshal.AllocHGlobal(sizeof(PathBuffer));
 
@@ -58,7 +59,7 @@ internal partial class Module1
 	/// application: nothing more), its payload and their CRC, low byte first, each 1, 4 and 16 escaped with a 16, between a 1 and a 4. Loading the retries last is what makes
 	/// BootLoaderProcessTransmit send it.
 	/// </summary>
-	internal static unsafe void aab(CBootLoader* n, byte cmd, ushort retries, ushort delay)
+	internal static unsafe void BootLoaderSendCommand(CBootLoader* n, byte cmd, ushort retries, ushort delay)
 	{
 		CHexManager* hex = (CHexManager*)((nint)n + 1284);
 		byte* payload = stackalloc byte[300];
@@ -116,7 +117,7 @@ internal partial class Module1
 	/// message 1025 (WM_USER + 1) with its command, and the frame buffer is made ready for the next one. The
 	/// no-response flag is cleared and reported.
 	/// </summary>
-	internal static unsafe void zv(CBootLoader* n)
+	internal static unsafe void BootLoaderProcessReceive(CBootLoader* n)
 	{
 		sbyte* buffer = stackalloc sbyte[256];
 		BootLoaderParseReceived(n, (byte*)buffer, BootLoaderReceive(n, buffer, 256));
@@ -138,7 +139,7 @@ internal partial class Module1
 	/// Opens COM<comport> at the baud given. Reads return at once with what has arrived (a read interval of
 	/// MAXDWORD, no total timeout). A port that does not open leaves no handle, so ComPortIsOpen answers false.
 	/// </summary>
-	internal static unsafe void aal(CComPort* n, uint comport, uint baud)
+	internal static unsafe void ComPortOpen(CComPort* n, uint comport, uint baud)
 	{
 		// 3221225472 is GENERIC_READ | GENERIC_WRITE, 3 OPEN_EXISTING.
 		void* port = CreateFileA(Ansi("\\\\.\\COM" + comport), 3221225472u, 0u, null, 3u, 0u, null);
@@ -158,7 +159,7 @@ internal partial class Module1
 		*(void**)((nint)n + 520) = port;
 	}
 
-	internal static unsafe void aan(CComPort* n, sbyte* p, int t)
+	internal static unsafe void ComPortSend(CComPort* n, sbyte* p, int t)
 	{
 		uint written = 0;
 		WriteFile(*(void**)((nint)n + 520), p, (uint)t, &written, null);
@@ -166,10 +167,10 @@ internal partial class Module1
 
 	/// <summary>
 	/// Opens the HID device whose interface path names the VID and PID: a handle for writing at 36, one for
-	/// overlapped reading at 40. It keeps the path for abi, and registers the owner window for the device's
-	/// notifications before it sets the open flag at 44.
+	/// overlapped reading at 40. It keeps the path for UsbHidCheckDevice, and registers the owner window for the
+	/// device's notifications before it sets the open flag at 44.
 	/// </summary>
-	internal static unsafe void abd(CUsbHid* n, uint vid, uint pid, HWND__* hwnd)
+	internal static unsafe void UsbHidOpen(CUsbHid* n, uint vid, uint pid, HWND__* hwnd)
 	{
 		// The HID interface class, {4D1E55B2-F16F-11CF-88CB-001111000030}.
 		_GUID hid = default(_GUID);
@@ -210,7 +211,7 @@ internal partial class Module1
 	/// <summary>
 	/// Sends the bytes as output reports of 65 bytes: the report id 0, then up to 64 bytes.
 	/// </summary>
-	internal static unsafe void abe(CUsbHid* n, sbyte* p, int t)
+	internal static unsafe void UsbHidSend(CUsbHid* n, sbyte* p, int t)
 	{
 		byte* report = stackalloc byte[65];
 		for (int sent = 0; sent < t; sent += 64)
@@ -226,7 +227,7 @@ internal partial class Module1
 	/// Reads one input report, waiting 10 ms for it; a read still pending then is cancelled. Returns the bytes
 	/// after the report id.
 	/// </summary>
-	internal static unsafe ushort abf(CUsbHid* n, sbyte* p, int t)
+	internal static unsafe ushort UsbHidReceive(CUsbHid* n, sbyte* p, int t)
 	{
 		byte* report = stackalloc byte[65];
 		_OVERLAPPED overlapped = default(_OVERLAPPED);
@@ -251,7 +252,7 @@ internal partial class Module1
 	/// <summary>
 	/// 1 when the device is open and the path names it (Windows compares paths without case).
 	/// </summary>
-	internal static unsafe int abi(CUsbHid* n, sbyte* devPath)
+	internal static unsafe int UsbHidCheckDevice(CUsbHid* n, sbyte* devPath)
 	{
 		return UsbHidIsOpen(n) != 0 && string.Equals(new string(devPath), new string((sbyte*)UsbDevicePath), StringComparison.OrdinalIgnoreCase) ? 1 : 0;
 	}
@@ -260,7 +261,7 @@ internal partial class Module1
 	/// Starts a Winsock session (its data at 0), a UDP socket at 400 whose reads wait 10 ms, and the board's
 	/// address at 404: the family, the port and the address given, both in network order.
 	/// </summary>
-	internal static unsafe void aaq(CEthernet* n, ushort skt, uint ip)
+	internal static unsafe void EthernetOpen(CEthernet* n, ushort skt, uint ip)
 	{
 		// 514 is version 2.2; 2 AF_INET, 2 SOCK_DGRAM, 17 IPPROTO_UDP.
 		WSAStartup(514, (WSAData*)n);

@@ -100,20 +100,20 @@ internal partial class Module1
 			DlgPrint(n, "Flash erased");
 			if (*(byte*)((nint)n + 2428) != 0)
 			{
-				aab(bootLoader, 3, 3, 5000);
+				BootLoaderSendCommand(bootLoader, 3, 3, 5000);
 				return 0;
 			}
 			break;
 		case 3u:
 			if (*(int*)(hex + 12) < *(int*)(hex + 8))
 			{
-				aab(bootLoader, 3, 3, 5000);
+				BootLoaderSendCommand(bootLoader, 3, 3, 5000);
 				return 0;
 			}
 			DlgPrint(n, "Programming completed: " + *(int*)(hex + 8) + " records");
 			if (*(byte*)((nint)n + 2428) != 0)
 			{
-				aab(bootLoader, 4, 3, 5000);
+				BootLoaderSendCommand(bootLoader, 4, 3, 5000);
 				return 0;
 			}
 			break;
@@ -153,7 +153,7 @@ internal partial class Module1
 	/// <summary>
 	/// The USB device went away while connected: reported, then disconnected.
 	/// </summary>
-	internal static unsafe void xk(AlberoBootloaderUBLDlg* n)
+	internal static unsafe void DlgOnDeviceRemoved(AlberoBootloaderUBLDlg* n)
 	{
 		DlgPrint(n, "The USB device was removed");
 		DlgOnConnect(n);
@@ -179,7 +179,7 @@ internal partial class Module1
 	{
 		DlgSaveOrRestoreButtons(n, 1u);
 		DlgEnableButtons(n, false);
-		aab((CBootLoader*)((nint)n + 120), 2, 3, 5000);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 2, 3, 5000);
 	}
 
 	/// <summary>
@@ -187,7 +187,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void DlgOnRunApplication(AlberoBootloaderUBLDlg* n)
 	{
-		aab((CBootLoader*)((nint)n + 120), 5, 1, 1000);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 5, 1, 1000);
 		DlgPrint(n, "Application started");
 	}
 

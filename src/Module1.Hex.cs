@@ -13,7 +13,7 @@ internal partial class Module1
 	/// is not a record, or with none, is closed again. Returns whether a hex file is open.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool aav(CHexManager* n)
+	internal static unsafe bool HexManagerLoadFile(CHexManager* n)
 	{
 		CFileDialog dialog = default(CFileDialog);
 		// 1: an Open dialog; 4 OFN_HIDEREADONLY; 0 and 1: the default structure size and the Vista style.

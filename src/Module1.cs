@@ -553,7 +553,7 @@ internal partial class Module1
 
 	internal static unsafe AFX_MSGMAP* AppGetMessageMap(AlberoBootloaderUBLApp* n)
 	{
-		return wb();
+		return AppGetThisMessageMap();
 	}
 
 	internal static unsafe void AppDestruct(AlberoBootloaderUBLApp* n)
@@ -599,7 +599,7 @@ internal partial class Module1
 
 	internal static unsafe AFX_MSGMAP* AboutDlgGetMessageMap(CAboutDlg* n)
 	{
-		return wx();
+		return AboutDlgGetThisMessageMap();
 	}
 
 	/// <summary>
@@ -649,7 +649,7 @@ internal partial class Module1
 
 	internal static unsafe AFX_MSGMAP* DlgGetMessageMap(AlberoBootloaderUBLDlg* n)
 	{
-		return xc();
+		return DlgGetThisMessageMap();
 	}
 
 	internal static unsafe HICON__* DlgQueryDragIcon(AlberoBootloaderUBLDlg* n)
@@ -681,14 +681,14 @@ internal partial class Module1
 	{
 		DlgSaveOrRestoreButtons(n, 1u);
 		DlgEnableButtons(n, false);
-		aab((CBootLoader*)((nint)n + 120), 3, 3, 5000);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 3, 3, 5000);
 	}
 
 	internal static unsafe void DlgStartOperation4(AlberoBootloaderUBLDlg* n)
 	{
 		DlgSaveOrRestoreButtons(n, 1u);
 		DlgEnableButtons(n, false);
-		aab((CBootLoader*)((nint)n + 120), 4, 3, 5000);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 4, 3, 5000);
 	}
 
 	/// <summary>
@@ -701,14 +701,14 @@ internal partial class Module1
 		DlgEnableButtons(n, false);
 		WindowEnable((CWnd*)((nint)n + 3452), 0);
 		*(byte*)((nint)n + 2428) = 1;
-		aab((CBootLoader*)((nint)n + 120), 2, 3, 5000);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 2, 3, 5000);
 	}
 
 	internal static unsafe void DlgStartOperation1(AlberoBootloaderUBLDlg* n)
 	{
 		DlgSaveOrRestoreButtons(n, 1u);
 		DlgEnableButtons(n, false);
-		aab((CBootLoader*)((nint)n + 120), 1, 50, 200);
+		BootLoaderSendCommand((CBootLoader*)((nint)n + 120), 1, 50, 200);
 	}
 
 	/// <summary>
@@ -823,7 +823,7 @@ internal partial class Module1
 				// holds the currently selected port type.
 				if (BootLoaderCheckDevice((CBootLoader*)((nint)n + 120), (uint)(*(int*)((nint)n + 2432)), (sbyte*)((nint)broadcast + 28)) != 0)
 				{
-					xk(n);
+					DlgOnDeviceRemoved(n);
 				}
 			}
 		}
@@ -1034,7 +1034,7 @@ internal partial class Module1
 		CBootLoader* n = (CBootLoader*)lpParam;
 		while (*(byte*)((nint)n + 1308) == 0)
 		{
-			zv(n);
+			BootLoaderProcessReceive(n);
 			BootLoaderProcessTransmit(n);
 			Sleep(1u);
 		}
@@ -1238,7 +1238,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool BootLoaderCheckHexFile(CBootLoader* n)
 	{
-		return aav((CHexManager*)((nint)n + 1284));
+		return HexManagerLoadFile((CHexManager*)((nint)n + 1284));
 	}
 
 	/// <summary>
@@ -1251,13 +1251,13 @@ internal partial class Module1
 		switch (portType)
 		{
 		case 0u:
-			abd((CUsbHid*)((nint)n + 1840), vid, pid, hwnd);
+			UsbHidOpen((CUsbHid*)((nint)n + 1840), vid, pid, hwnd);
 			break;
 		case 1u:
-			aal((CComPort*)((nint)n + 1312), comport, baud);
+			ComPortOpen((CComPort*)((nint)n + 1312), comport, baud);
 			break;
 		case 2u:
-			aaq((CEthernet*)((nint)n + 1888), skt, ip);
+			EthernetOpen((CEthernet*)((nint)n + 1888), skt, ip);
 			break;
 		}
 	}
@@ -1307,10 +1307,10 @@ internal partial class Module1
 		switch ((uint)(*(int*)((nint)n + 1304)))
 		{
 		case 0u:
-			abe((CUsbHid*)((nint)n + 1840), buffer, bufflen);
+			UsbHidSend((CUsbHid*)((nint)n + 1840), buffer, bufflen);
 			break;
 		case 1u:
-			aan((CComPort*)((nint)n + 1312), buffer, bufflen);
+			ComPortSend((CComPort*)((nint)n + 1312), buffer, bufflen);
 			break;
 		case 2u:
 			EthernetSend((CEthernet*)((nint)n + 1888), (byte*)buffer, bufflen);
@@ -1324,7 +1324,7 @@ internal partial class Module1
 		switch ((uint)(*(int*)((nint)n + 1304)))
 		{
 		case 0u:
-			received = abf((CUsbHid*)((nint)n + 1840), buffer, bufflen);
+			received = UsbHidReceive((CUsbHid*)((nint)n + 1840), buffer, bufflen);
 			break;
 		case 1u:
 			received = ComPortReceive((CComPort*)((nint)n + 1312), buffer, bufflen);
@@ -1344,7 +1344,7 @@ internal partial class Module1
 	{
 		if (portType == 0u)
 		{
-			return abi((CUsbHid*)((nint)n + 1840), devPath);
+			return UsbHidCheckDevice((CUsbHid*)((nint)n + 1840), devPath);
 		}
 		return 0;
 	}

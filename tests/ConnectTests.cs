@@ -63,7 +63,7 @@ public unsafe class ConnectTests
 			byte* ethernet = stackalloc byte[420];
 			byte* data = stackalloc byte[256];
 			Module1.EthernetConstruct((CEthernet*)ethernet);
-			Module1.aaq((CEthernet*)ethernet, (ushort)((IPEndPoint)peer.Client.LocalEndPoint).Port, 0x0100007Fu);
+			Module1.EthernetOpen((CEthernet*)ethernet, (ushort)((IPEndPoint)peer.Client.LocalEndPoint).Port, 0x0100007Fu);
 			Module1.EthernetSend((CEthernet*)ethernet, data, 1);
 			IPEndPoint from = null;
 			peer.Receive(ref from);
@@ -104,7 +104,7 @@ public unsafe class ConnectTests
 	private static int CloseAndReopen()
 	{
 		byte* port = stackalloc byte[528];
-		Module1.aal((CComPort*)port, 3u, 115200u);
+		Module1.ComPortOpen((CComPort*)port, 3u, 115200u);
 		bool open = Module1.ComPortIsOpen((CComPort*)port);
 		Module1.ComPortClose((CComPort*)port);
 		return open ? 1 : 0;
@@ -126,7 +126,7 @@ public unsafe class ConnectTests
 	public void TransmitSendsResendsAfterTheDelayAndFailsWhenTheRetriesRunOut()
 	{
 		byte* n = NewBootLoader();
-		Module1.aab((CBootLoader*)n, 1, 2, 60000);
+		Module1.BootLoaderSendCommand((CBootLoader*)n, 1, 2, 60000);
 		Module1.BootLoaderProcessTransmit((CBootLoader*)n);
 		Assert.Equal(1, *(ushort*)(n + 1268));
 		Assert.Equal(1, *(int*)(n + 1276));
@@ -146,12 +146,12 @@ public unsafe class ConnectTests
 	/// Command 1 is itself a byte to escape; the board's answer (1, 1, 2 and its CRC) has escaped bytes too.
 	/// </summary>
 	[Fact]
-	public void AFrameWithEscapedBytesGoesFromAabToTheBoardAndBack()
+	public void AFrameWithEscapedBytesGoesFromSendCommandToTheBoardAndBack()
 	{
 		byte* n = NewBootLoader();
-		Module1.aab((CBootLoader*)n, 1, 1, 1000);
+		Module1.BootLoaderSendCommand((CBootLoader*)n, 1, 1, 1000);
 		Assert.Equal(new byte[] { 1, 16, 1 }, new[] { n[8], n[9], n[10] });
-		Module1.aal((CComPort*)(n + 1312), 3u, 115200u);
+		Module1.ComPortOpen((CComPort*)(n + 1312), 3u, 115200u);
 		Module1.BootLoaderProcessTransmit((CBootLoader*)n);
 		for (int i = 0; i < 100 && n[1270] == 0; i++)
 		{
