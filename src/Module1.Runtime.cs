@@ -19,19 +19,24 @@ internal partial class Module1
 	internal static __enative_startup_state __native_startup_state;
 
 	/// <summary>
-	/// ve: the per-process initialization ran; vg: the native initialization ran; vk: the C runtime was
-	/// started by this module, so it is torn down here too.
+	/// The per-process initialization ran.
 	/// </summary>
-	internal static bool ve;
+	internal static bool PerProcessInitialized;
 
-	internal static bool vg;
+	/// <summary>
+	/// The native initialization ran.
+	/// </summary>
+	internal static bool NativeInitialized;
 
-	internal static bool vk;
+	/// <summary>
+	/// The C runtime was started by this module, so it is torn down here too.
+	/// </summary>
+	internal static bool OwnsNativeRuntime;
 
 	/// <summary>
 	/// The number of app domains that loaded the module.
 	/// </summary>
-	internal static int vh;
+	internal static int AppDomainCount;
 
 	/// <summary>
 	/// The native exit list, begin and end, each stored encoded. Like the app-domain list it is typed void*:
@@ -55,13 +60,13 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static unsafe bool abn()
+	internal static unsafe bool HasPerProcessInitialization()
 	{
 		return NativeInitializers.Length != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool abo()
+	internal static bool HasNativeInitialization()
 	{
 		return IsStartupReasonValid();
 	}
@@ -69,7 +74,7 @@ internal partial class Module1
 	/// <summary>
 	/// Runs the native initializers in order.
 	/// </summary>
-	internal static unsafe void abq()
+	internal static unsafe void RunNativeInitializers()
 	{
 		foreach (void* initializer in NativeInitializers)
 		{
@@ -81,7 +86,7 @@ internal partial class Module1
 	/// The body of Initialize: the exit lists, the native initialization where it has not run yet, and the
 	/// unload events that undo it.
 	/// </summary>
-	internal static unsafe void ace(b.LanguageSupport* n)
+	internal static unsafe void InitializeCore(b.LanguageSupport* n)
 	{
 		IsReady = AppDomain.CurrentDomain.IsDefaultAppDomain();
 		_initatexit_m();
@@ -92,9 +97,9 @@ internal partial class Module1
 			__native_startup_state = __enative_startup_state.__initializing;
 			InitializeDefaultAppDomain(n);
 			__native_startup_state = __enative_startup_state.__initialized;
-			ve = true;
-			vg = true;
-			vk = true;
+			PerProcessInitialized = true;
+			NativeInitialized = true;
+			OwnsNativeRuntime = true;
 			ProgressStateMain = b.Progress.State.Finished;
 		}
 		RegisterUnloadEvents(n);
@@ -104,23 +109,23 @@ internal partial class Module1
 	/// <summary>
 	/// The teardown of the default domain, once the last app domain has unloaded.
 	/// </summary>
-	internal static unsafe void ach()
+	internal static unsafe void UninitializeDefaultDomain()
 	{
 		NativeExitCallback(null);
 	}
 
-	internal static unsafe void act(object lockObject)
+	internal static unsafe void SetLockObject(object lockObject)
 	{
 		ManagedHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
 	}
 
-	internal static object acu()
+	internal static object GetLockObject()
 	{
 		ValueType handle = GetLockHandle();
 		return handle == null ? null : ((GCHandle)handle).Target;
 	}
 
-	internal static unsafe void acv()
+	internal static unsafe void FreeLockHandle()
 	{
 		if (ManagedHandle != null)
 		{

@@ -1518,7 +1518,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ShouldRunNativeInitialization()
 	{
-		return abn() && !ve || abo() && !vg && __native_startup_state == default(__enative_startup_state);
+		return HasPerProcessInitialization() && !PerProcessInitialized || HasNativeInitialization() && !NativeInitialized && __native_startup_state == default(__enative_startup_state);
 	}
 
 	internal static void ResetExitHandlerEnabled()
@@ -1559,7 +1559,7 @@ internal partial class Module1
 	internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* n)
 	{
 		HandleSlotSetTarget((HandleSlot*)n, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		abq();
+		RunNativeInitializers();
 	}
 
 	[DebuggerStepThrough]
@@ -1576,19 +1576,19 @@ internal partial class Module1
 
 	/// <summary>
 	/// Runs native exit callbacks and clears the two startup flags. The C runtime is torn down only
-	/// if the vk flag is set, and that flag is cleared afterwards so this happens once.
+	/// if the OwnsNativeRuntime flag is set, and that flag is cleared afterwards so this happens once.
 	/// </summary>
 	internal static unsafe int NativeExitCallback(void* cookie)
 	{
 		_exit_callback();
-		ve = false;
-		if (vk)
+		PerProcessInitialized = false;
+		if (OwnsNativeRuntime)
 		{
 			_cexit();
 			__native_startup_state = default(__enative_startup_state);
-			vk = false;
+			OwnsNativeRuntime = false;
 		}
-		vg = false;
+		NativeInitialized = false;
 		return 0;
 	}
 
@@ -1602,11 +1602,11 @@ internal partial class Module1
 	{
 		if (ExitHandlerEnabled != 0 && Interlocked.Exchange(ref ExitSignaled, 1) == 0)
 		{
-			bool last = Interlocked.Decrement(ref vh) == 0;
+			bool last = Interlocked.Decrement(ref AppDomainCount) == 0;
 			_app_exit_callback();
 			if (last)
 			{
-				ach();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -1621,11 +1621,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool last = Interlocked.Decrement(ref vh) == 0;
+			bool last = Interlocked.Decrement(ref AppDomainCount) == 0;
 			ExitCallbackAppDomain();
 			if (last)
 			{
-				ach();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception ex)
@@ -1660,10 +1660,10 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref vh);
+				Interlocked.Increment(ref AppDomainCount);
 				counted = true;
 			}
-			ace(n);
+			InitializeCore(n);
 		}
 		catch (Exception ex)
 		{
@@ -1746,7 +1746,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		return acu() != null;
+		return GetLockObject() != null;
 	}
 
 	/// <summary>
@@ -1760,7 +1760,7 @@ internal partial class Module1
 		{
 			object lockObject = new object();
 			ManagedHandle = null;
-			act(lockObject);
+			SetLockObject(lockObject);
 			InitDepth = 0;
 		}
 		InitDepth = InitDepth + 1;
@@ -1773,7 +1773,7 @@ internal partial class Module1
 		bool entered = false;
 		if (IsLockInitialized())
 		{
-			Monitor.Enter(acu());
+			Monitor.Enter(GetLockObject());
 			entered = true;
 		}
 		return entered;
@@ -1786,7 +1786,7 @@ internal partial class Module1
 		bool exited = false;
 		if (IsLockInitialized())
 		{
-			Monitor.Exit(acu());
+			Monitor.Exit(GetLockObject());
 			exited = true;
 		}
 		return exited;
@@ -1809,7 +1809,7 @@ internal partial class Module1
 		InitDepth = InitDepth - 1;
 		if (InitDepth == 0)
 		{
-			acv();
+			FreeLockHandle();
 		}
 	}
 
