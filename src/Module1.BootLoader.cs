@@ -13,12 +13,12 @@ internal partial class Module1
 	/// <summary>
 	/// Set by an unescaped 16 in BootLoaderParseReceived: the next byte is data.
 	/// </summary>
-	internal static bool tl;
+	internal static bool EscapePending;
 
 	/// <summary>
 	/// The tick count after which BootLoaderProcessTransmit sends again.
 	/// </summary>
-	internal static uint tk;
+	internal static uint RetryDeadline;
 
 	/// <summary>
 	/// The enabled state of the eight controls that DlgSaveOrRestoreButtons saves, a bit each.

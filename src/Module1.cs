@@ -1101,11 +1101,11 @@ internal partial class Module1
 			{
 			// An unescaped 1 throws away whatever was collected and starts a new frame at index 0.
 			case 1:
-				if (tl)
+				if (EscapePending)
 				{
 					frame[*index] = (sbyte)*p;
 					(*index)++;
-					tl = false;
+					EscapePending = false;
 				}
 				else
 				{
@@ -1115,11 +1115,11 @@ internal partial class Module1
 			// An unescaped 4 ends the frame. With one byte or fewer collected, it is ignored and
 			// collection goes on.
 			case 4:
-				if (tl)
+				if (EscapePending)
 				{
 					frame[*index] = (sbyte)*p;
 					(*index)++;
-					tl = false;
+					EscapePending = false;
 				}
 				else if (*index > 1)
 				{
@@ -1136,22 +1136,22 @@ internal partial class Module1
 				break;
 			// An unescaped 16 stores nothing. It only marks the following byte as literal.
 			case 16:
-				if (tl)
+				if (EscapePending)
 				{
 					frame[*index] = (sbyte)*p;
 					(*index)++;
-					tl = false;
+					EscapePending = false;
 				}
 				else
 				{
-					tl = true;
+					EscapePending = true;
 				}
 				break;
 			// Ordinary bytes are stored as they are and cancel any pending escape.
 			default:
 				frame[*index] = (sbyte)*p;
 				(*index)++;
-				tl = false;
+				EscapePending = false;
 				break;
 			}
 			p++;
@@ -1178,7 +1178,7 @@ internal partial class Module1
 				*(int*)((nint)n + 1276) = 1;
 				// The deadline is measured from the send, so each resend waits the full timeout
 				// again.
-				tk = GetTickCount() + *(ushort*)((nint)n + 1282);
+				RetryDeadline = GetTickCount() + *(ushort*)((nint)n + 1282);
 			}
 			break;
 		// When the retries run out, the failure flag at offset 1272 is set and the machine drops
@@ -1186,9 +1186,9 @@ internal partial class Module1
 		case 1:
 			if (*retries != 0)
 			{
-				if (tk < GetTickCount())
+				if (RetryDeadline < GetTickCount())
 				{
-					tk = GetTickCount() + *(ushort*)((nint)n + 1282);
+					RetryDeadline = GetTickCount() + *(ushort*)((nint)n + 1282);
 					BootLoaderSend(n, (sbyte*)((nint)n + 8), *(ushort*)((nint)n + 1008));
 					(*retries)--;
 				}

@@ -132,7 +132,7 @@ public unsafe class ConnectTests
 		Assert.Equal(1, *(int*)(n + 1276));
 		Module1.BootLoaderProcessTransmit((CBootLoader*)n);
 		Assert.Equal(1, *(ushort*)(n + 1268));
-		Module1.tk = Module1.GetTickCount() - 1;
+		Module1.RetryDeadline = Module1.GetTickCount() - 1;
 		Module1.BootLoaderProcessTransmit((CBootLoader*)n);
 		Assert.Equal(0, *(ushort*)(n + 1268));
 		Assert.Equal(0, n[1272]);

@@ -34,7 +34,7 @@ public unsafe class ParseReceivedTests
 		{
 			n[i] = 0;
 		}
-		Module1.tl = false;
+		Module1.EscapePending = false;
 		fixed (byte* p = input)
 		{
 			Module1.BootLoaderParseReceived((CBootLoader*)n, p, (ushort)input.Length);
