@@ -6,8 +6,7 @@ using System.Security;
 using NativeInterop;
 
 /// <summary>
-/// The app, the main dialog and the About box: construction, vtables, message maps and the handlers that the
-/// seed lacks.
+/// The app, the main dialog and the About box: construction, vtables, message maps and their handlers.
 /// </summary>
 internal partial class Module1
 {
@@ -278,7 +277,8 @@ internal partial class Module1
 
 	/// <summary>
 	/// Adds the About item (IDM_ABOUTBOX, 16) to the system menu, sets the icons, fills the port and baud
-	/// lists, starts the progress timer (1, every 100 ms), and chooses the serial port through its own handler. The action buttons wait for a connection.
+	/// lists, starts the progress timer (1, every 100 ms), and chooses the serial port through its own handler.
+	/// The action buttons wait for a connection.
 	/// </summary>
 	internal static unsafe int DlgOnInitDialog(AlberoBootloaderUBLDlg* n)
 	{

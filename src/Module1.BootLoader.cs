@@ -56,8 +56,8 @@ internal partial class Module1
 
 	/// <summary>
 	/// Builds the packet for a command at offset 8 and its length at 1008: the command (2 erase, 5 start the
-	/// application: nothing more), its payload and their CRC, low byte first, each 1, 4 and 16 escaped with a 16, between a 1 and a 4. Loading the retries last is what makes
-	/// BootLoaderProcessTransmit send it.
+	/// application: nothing more), its payload and their CRC, low byte first, each 1, 4 and 16 escaped with a
+	/// 16, between a 1 and a 4. Loading the retries last is what makes BootLoaderProcessTransmit send it.
 	/// </summary>
 	internal static unsafe void BootLoaderSendCommand(CBootLoader* n, byte cmd, ushort retries, ushort delay)
 	{

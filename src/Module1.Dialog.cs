@@ -1,9 +1,10 @@
 using System;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using NativeInterop;
 
 /// <summary>
-/// The main dialog's jobs: connect and disconnect, the board's answers, no response, the console.
+/// The main dialog's actions: connect and disconnect, the board's answers, no response, the console.
 /// </summary>
 internal partial class Module1
 {
@@ -29,8 +30,9 @@ internal partial class Module1
 
 	/// <summary>
 	/// Connect (1012). Connected through the port last opened, it disconnects: the thread stops, the port
-	/// closes, the buttons go back to how they were before. Otherwise it takes the dialog's values, asks an Ethernet board by SNMP to enter its
-	/// bootloader, opens the chosen port, starts RxTxThread and reads the version.
+	/// closes, the buttons go back to how they were before. Otherwise it takes the dialog's values, asks an
+	/// Ethernet board by SNMP to enter its bootloader, opens the chosen port, starts RxTxThread and reads the
+	/// version.
 	/// </summary>
 	internal static unsafe void DlgOnConnect(AlberoBootloaderUBLDlg* n)
 	{
@@ -54,10 +56,8 @@ internal partial class Module1
 		}
 		uint ip = *(uint*)((nint)n + 4416);
 		string address = (ip >> 24) + "." + (ip >> 16 & 255) + "." + (ip >> 8 & 255) + "." + (ip & 255);
-		uint vid = 0u;
-		uint pid = 0u;
-		uint.TryParse(new string(*(sbyte**)((nint)n + 4312)), System.Globalization.NumberStyles.HexNumber, null, out vid);
-		uint.TryParse(new string(*(sbyte**)((nint)n + 4316)), System.Globalization.NumberStyles.HexNumber, null, out pid);
+		uint.TryParse(new string(*(sbyte**)((nint)n + 4312)), NumberStyles.HexNumber, null, out uint vid);
+		uint.TryParse(new string(*(sbyte**)((nint)n + 4316)), NumberStyles.HexNumber, null, out uint pid);
 		int comport = ComboGetCurSel((CComboBox*)((nint)n + 2436)) + 1;
 		int baud = BaudRates[ComboGetCurSel((CComboBox*)((nint)n + 2776))];
 		string port = portType == 0u ? string.Format("USB {0:X4}:{1:X4}", vid, pid) : portType == 1u ? "COM" + comport + " at " + baud : address + ":" + *(uint*)((nint)n + 4420);
